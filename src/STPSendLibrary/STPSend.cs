@@ -1314,6 +1314,7 @@ namespace STPSendLibrary
         public async Task Send()
         {
             string ApiEndPoint = "https://sandbox-api.singletouch.com.au/api/STPEvent";
+            ApiEndPoint = Environment.GetEnvironmentVariable("STP_SANDBOX_API") ?? ApiEndPoint;
 
             string[] ApiScopes = { "<client-id> openid" };
             string ClientId = "<client-id>";
