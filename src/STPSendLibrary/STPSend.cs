@@ -309,7 +309,10 @@ namespace STPSendLibrary
                         STPEventEmpViewModel stpEventEmp = stpEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
 
                         if (stpEventEmp == null)
-                            stpEventEmp = new STPEventEmpViewModel();
+                        {
+                            stpEventEmp = new STPEventEmpViewModel() { PayeePayrollID = empPayrollID };
+                            stpEvent.EventRecords.Add(stpEventEmp);
+                        }
 
                         if (stpEventEmp != null)
                         {
@@ -359,7 +362,10 @@ namespace STPSendLibrary
                         STPEventEmpViewModel stpEventEmp = stpEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
 
                         if (stpEventEmp == null)
-                            stpEventEmp = new STPEventEmpViewModel();
+                        {
+                            stpEventEmp = new STPEventEmpViewModel() { PayeePayrollID = empPayrollID };
+                            stpEvent.EventRecords.Add(stpEventEmp);
+                        }
 
                         if (stpEventEmp != null)
                         {
@@ -421,7 +427,10 @@ namespace STPSendLibrary
                         STPEventEmpViewModel stpEventEmp = stpEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
 
                         if (stpEventEmp == null)
-                            stpEventEmp = new STPEventEmpViewModel();
+                        {
+                            stpEventEmp = new STPEventEmpViewModel() { PayeePayrollID = empPayrollID };
+                            stpEvent.EventRecords.Add(stpEventEmp);
+                        }
 
                         if (stpEventEmp != null)
                         {
@@ -475,7 +484,10 @@ namespace STPSendLibrary
                         STPEventEmpViewModel stpEventEmp = stpEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
 
                         if (stpEventEmp == null)
-                            stpEventEmp = new STPEventEmpViewModel();
+                        {
+                            stpEventEmp = new STPEventEmpViewModel() { PayeePayrollID = empPayrollID };
+                            stpEvent.EventRecords.Add(stpEventEmp);
+                        }
 
                         if (stpEventEmp != null)
                         {
@@ -523,7 +535,10 @@ namespace STPSendLibrary
                         STPEventEmpViewModel stpEventEmp = stpEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
 
                         if (stpEventEmp == null)
-                            stpEventEmp = new STPEventEmpViewModel();
+                        {
+                            stpEventEmp = new STPEventEmpViewModel() { PayeePayrollID = empPayrollID };
+                            stpEvent.EventRecords.Add(stpEventEmp);
+                        }
 
                         if (stpEventEmp != null)
                         {
@@ -571,7 +586,10 @@ namespace STPSendLibrary
                         STPEventEmpViewModel stpEventEmp = stpEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
 
                         if (stpEventEmp == null)
-                            stpEventEmp = new STPEventEmpViewModel();
+                        {
+                            stpEventEmp = new STPEventEmpViewModel() { PayeePayrollID = empPayrollID };
+                            stpEvent.EventRecords.Add(stpEventEmp);
+                        }
 
                         if (stpEventEmp != null)
                         {
@@ -620,7 +638,10 @@ namespace STPSendLibrary
                         STPEventEmpViewModel stpEventEmp = stpEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
 
                         if (stpEventEmp == null)
-                            stpEventEmp = new STPEventEmpViewModel();
+                        {
+                            stpEventEmp = new STPEventEmpViewModel() { PayeePayrollID = empPayrollID };
+                            stpEvent.EventRecords.Add(stpEventEmp);
+                        }
 
                         if (stpEventEmp != null)
                         {
@@ -671,7 +692,10 @@ namespace STPSendLibrary
                         STPEventEmpViewModel stpEventEmp = stpEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
 
                         if (stpEventEmp == null)
-                            stpEventEmp = new STPEventEmpViewModel();
+                        {
+                            stpEventEmp = new STPEventEmpViewModel() { PayeePayrollID = empPayrollID };
+                            stpEvent.EventRecords.Add(stpEventEmp);
+                        }
 
                         if (stpEventEmp != null)
                         {
@@ -736,7 +760,10 @@ namespace STPSendLibrary
                         STPEventEmpViewModel stpEventEmp = stpEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
 
                         if (stpEventEmp == null)
-                            stpEventEmp = new STPEventEmpViewModel();
+                        {
+                            stpEventEmp = new STPEventEmpViewModel() { PayeePayrollID = empPayrollID };
+                            stpEvent.EventRecords.Add(stpEventEmp);
+                        }
 
                         if (stpEventEmp != null)
                         {
@@ -792,7 +819,10 @@ namespace STPSendLibrary
                         STPEventEmpViewModel stpEventEmp = stpEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
 
                         if (stpEventEmp == null)
-                            stpEventEmp = new STPEventEmpViewModel();
+                        {
+                            stpEventEmp = new STPEventEmpViewModel() { PayeePayrollID = empPayrollID };
+                            stpEvent.EventRecords.Add(stpEventEmp);
+                        }
 
                         if (stpEventEmp != null)
                         {
@@ -851,7 +881,10 @@ namespace STPSendLibrary
                         STPEventEmpViewModel stpEventEmp = stpEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
 
                         if (stpEventEmp == null)
-                            stpEventEmp = new STPEventEmpViewModel();
+                        {
+                            stpEventEmp = new STPEventEmpViewModel() { PayeePayrollID = empPayrollID };
+                            stpEvent.EventRecords.Add(stpEventEmp);
+                        }
 
                         if (stpEventEmp != null)
                         {
@@ -898,7 +931,10 @@ namespace STPSendLibrary
                         STPEventEmpViewModel stpEventEmp = stpEvent.EventRecords.Find(x => x.PayeePayrollID == empPayrollID);
 
                         if (stpEventEmp == null)
-                            stpEventEmp = new STPEventEmpViewModel();
+                        {
+                            stpEventEmp = new STPEventEmpViewModel() { PayeePayrollID = empPayrollID };
+                            stpEvent.EventRecords.Add(stpEventEmp);
+                        }
 
                         if (stpEventEmp != null)
                         {
@@ -1104,11 +1140,12 @@ namespace STPSendLibrary
             {                
                 if (this.STPEvents != null)
                 {
-                    STPEventViewModel stpEvent = this.STPEvents.Find(x => x.OrgABN == x.OrgABN);
-
-                    if (stpEvent != null)
+                    foreach (STPEventViewModel stpEvent in this.STPEvents)
                     {
-                        stpEvent.EventRecords.Clear();
+                        if (stpEvent != null)
+                        {
+                            stpEvent.EventRecords.Clear();
+                        }
                     }
                 }
 

@@ -91,6 +91,21 @@ namespace STPSendLibrary.Tests
         }
 
         [Fact]
+        public void AmountsBeforeThePaymentRecordAreKeptForThatPayee()
+        {
+            STPSend stp = Session.Start();
+            string error = null;
+            Session.AddEvent(stp, "PAY-1", ref error);
+
+            Assert.True(stp.SingleTouchAddPayEventEmployeeAllowance(Session.ABN, "E1", "CD", "Cars", 120m, ref error), error);
+            Assert.True(stp.SingleTouchAddPayEventEmployeeSuperAmounts(Session.ABN, "E1", 95m, 10m, 900m, ref error), error);
+            Assert.True(Session.AddPayee(stp, "E1", "123456782", "Citizen", ref error), error);
+
+            STPEventEmpViewModel p = Assert.Single(stp.STPEvents[0].EventRecords);
+            Assert.Equal(("123456782", 120.0, 95.0), (p.PayeeTFN, Assert.Single(p.PayeeAllowances).AllowanceAmount, p.SuperGuaranteeAmount.Value));
+        }
+
+        [Fact]
         public void AddsFailWithoutAnEventAndOnRepeatedItems()
         {
             string error = null;

@@ -112,6 +112,22 @@ namespace STPSendLibrary.Tests
         }
 
         [Fact]
+        public async Task SendThatCannotReachTheApiClearsEveryEmployersPayees()
+        {
+            STPSend stp = StartWithEvent("PAY-6", "876543218");
+            string error = null;
+            Assert.True(stp.SingleTouchAddPayEvent("53004085616", "Beta Pty Ltd", "BR1", "BMS2", "PG1", 800m, 100m, "PROD1",
+                new DateTime(2026, 12, 1), new DateTime(2026, 12, 3), "PAY-6B", false, false, true, "Jane Payroll", ref error), error);
+            Assert.True(stp.SingleTouchAddPayEventEmployeePayment("53004085616", "B1", "123456782", null, "Jones", "Kim", null, null, null, null,
+                null, null, null, null, null, null, null, null, null, null, false, ref error), error);
+            api.Dispose();
+
+            Assert.False(await stp.MySingleTouchSendMessage());
+            Assert.Equal(2, stp.STPEvents.Count);
+            Assert.All(stp.STPEvents, stpEvent => Assert.Empty(stpEvent.EventRecords));
+        }
+
+        [Fact]
         public async Task CiteSendPostsToTheSandboxSetting()
         {
             STPSend stp = StartWithEvent("PAY-9", "876543218");
