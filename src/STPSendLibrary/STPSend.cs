@@ -1180,7 +1180,7 @@ namespace STPSendLibrary
             }
 
             this.GlobalMessage = "Successfully signed in";
-            IsSignedIn();
+            await IsSignedIn();
             return true;
         }
 
@@ -1421,16 +1421,16 @@ namespace STPSendLibrary
 
                 if (!response.IsSuccessStatusCode)
                 {
-                    string responseString = string.Format("Send failed: Status: {0} Reason: {1} {2}", response.StatusCode, response.ReasonPhrase, GetFriendlyResponse(responseContent));
+                    this.GlobalMessage = string.Format("Send failed: Status: {0} Reason: {1} {2}", response.StatusCode, response.ReasonPhrase, GetFriendlyResponse(responseContent));
                 }
                 else
                 {
-                    string responseString = "Success " + GetFriendlyResponse(responseContent);
+                    this.GlobalMessage = "Success " + GetFriendlyResponse(responseContent);
                 }
             }
             else
             {
-                string responseString = "Authentication failed...";
+                this.GlobalMessage = "Authentication failed...";
             }
         }
 

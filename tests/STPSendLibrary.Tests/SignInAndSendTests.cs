@@ -141,6 +141,7 @@ namespace STPSendLibrary.Tests
                 Environment.SetEnvironmentVariable("STP_SANDBOX_API", null);
             }
             Assert.Contains(received, line => line.Contains("/api/STPEvent 200: PayrollTrxID PAY-9: OrgABN 51824753556"));
+            Assert.StartsWith("Success Status: 200\nLog Messages: PayrollTrxID PAY-9", stp.SendString());
         }
     }
 }
