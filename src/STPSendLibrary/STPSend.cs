@@ -1409,9 +1409,6 @@ namespace STPSendLibrary
                 else
                     httpClient = new HttpClient();
 
-
-                List<STPEventViewModel> STPEventsToSend = new List<STPEventViewModel>();
-
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", authResult.AccessToken);
 
@@ -1501,7 +1498,7 @@ namespace STPSendLibrary
             string msg = ex.Message;
             string exTypeFullName = ex.GetType().FullName;
             string exSource = ex.Source;
-            string exStaceTrace = ex.StackTrace;
+            string exStackTrace = ex.StackTrace;
             string exTargetSiteName = ex.TargetSite.Name;
             string exTargetSiteReflectedTypeName = ex.TargetSite.ReflectedType.Name;
             string exInnerExMsg = "";
@@ -1523,7 +1520,7 @@ namespace STPSendLibrary
 
             string returnException = string.Format("Exception (Method {0} Line {1} File {2}): ({3}) {4} {5} {6} {7} {8} {9}",
                                                     callingMethod, callingFileLineNumber, callingFilePath, msg, exTypeFullName, exSource,
-                                                    exStaceTrace, exTargetSiteName, exTargetSiteReflectedTypeName, exInnerExMsg);
+                                                    exStackTrace, exTargetSiteName, exTargetSiteReflectedTypeName, exInnerExMsg);
 
             return returnException;
         }

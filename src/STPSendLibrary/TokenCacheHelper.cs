@@ -5,16 +5,16 @@ namespace STPSendLibrary
 {
     internal static class TokenCacheHelper
     {
-        public static string DSFPath5 = null;
+        public static string DSFPath = null;
         public static string CacheFilePath = null;
         private static readonly object FileLock = new object();
 
         private static TokenCache usertokenCache = null;
-        public static TokenCache GetUserCache(string DSFPath4)
+        public static TokenCache GetUserCache(string dsfPath)
         {
-            DSFPath5 = DSFPath4;
+            DSFPath = dsfPath;
 
-            CacheFilePath = DSFPath5 + @"\msalcache.txt";
+            CacheFilePath = DSFPath + @"\msalcache.txt";
             if (usertokenCache == null)
             {
                 usertokenCache = new TokenCache();
