@@ -29,15 +29,15 @@ namespace STPSendLibrary.Tests
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "stp-" + Guid.NewGuid())).FullName;
         }
 
-        public static bool AddEvent(STPSend stp, string payrollTrxID, ref string error)
+        public static bool AddEvent(STPSend stp, string payrollTrxID, ref string error, string employerABN = ABN)
         {
-            return stp.SingleTouchAddPayEvent(ABN, "Acme Pty Ltd", "BR1", "BMS1", "PG1", 1500.50m, 300.25m, "PROD1",
+            return stp.SingleTouchAddPayEvent(employerABN, "Acme Pty Ltd", "BR1", "BMS1", "PG1", 1500.50m, 300.25m, "PROD1",
                 new DateTime(2026, 12, 1), new DateTime(2026, 12, 3), payrollTrxID, false, false, true, "Jane Payroll", ref error);
         }
 
-        public static bool AddPayee(STPSend stp, string payrollID, string tfn, string familyName, ref string error)
+        public static bool AddPayee(STPSend stp, string payrollID, string tfn, string familyName, ref string error, string employerABN = ABN)
         {
-            return stp.SingleTouchAddPayEventEmployeePayment(ABN, payrollID, tfn, null, familyName, "Sam", null,
+            return stp.SingleTouchAddPayEventEmployeePayment(employerABN, payrollID, tfn, null, familyName, "Sam", null,
                 new DateTime(1990, 5, 17), new DateTime(2020, 1, 6), null, "1 George St", null, "Sydney", "NSW", "2000", "au",
                 "sam@example.com", "0400000000", new DateTime(2026, 11, 17), new DateTime(2026, 11, 30), false, ref error);
         }

@@ -116,10 +116,8 @@ namespace STPSendLibrary.Tests
         {
             STPSend stp = StartWithEvent("PAY-6", "876543218");
             string error = null;
-            Assert.True(stp.SingleTouchAddPayEvent("53004085616", "Beta Pty Ltd", "BR1", "BMS2", "PG1", 800m, 100m, "PROD1",
-                new DateTime(2026, 12, 1), new DateTime(2026, 12, 3), "PAY-6B", false, false, true, "Jane Payroll", ref error), error);
-            Assert.True(stp.SingleTouchAddPayEventEmployeePayment("53004085616", "B1", "123456782", null, "Jones", "Kim", null, null, null, null,
-                null, null, null, null, null, null, null, null, null, null, false, ref error), error);
+            Assert.True(Session.AddEvent(stp, "PAY-6B", ref error, "53004085616"), error);
+            Assert.True(Session.AddPayee(stp, "B1", "123456782", "Jones", ref error, "53004085616"), error);
             api.Dispose();
 
             Assert.False(await stp.MySingleTouchSendMessage());
